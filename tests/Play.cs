@@ -75,9 +75,25 @@ public static class Play
         return Host.Run(line);
     }
 
+    public static void Click(string path)
+    {
+        Assert.True(Shown(path), path + " is not shown");
+        Run("click \"" + Full(path) + "\"");
+    }
+
+    public static void Wait(float seconds)
+    {
+        Run("wait " + seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    private static string Full(string path)
+    {
+        return path.StartsWith("UI Root") ? path : "UI Root/mainmap/" + path;
+    }
+
     public static GameObject Find(string path)
     {
-        return GameObject.Find(path.StartsWith("UI Root") ? path : "UI Root/mainmap/" + path);
+        return GameObject.Find(Full(path));
     }
 
     public static bool Shown(string path)
