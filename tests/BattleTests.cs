@@ -78,6 +78,18 @@ public class BattleTests
     }
 
     [Fact]
+    public void WinBelowOwnLevelLeavesTheHead()
+    {
+        Play.Start("UPDATE user SET get_new_gift = 1, level = 5;");
+        Battle(2, "btn_win1");
+        Assert.Equal(5L, Play.Scalar("SELECT level FROM user"));
+        Assert.Equal(new Vector3(-200, -280, 0), Play.Position("scrollView/map/MyHead"));
+        Assert.False(Play.Shown("mask"));
+        Play.Wait(2.7f);
+        Assert.False(Play.Shown("UI Root/battle"));
+    }
+
+    [Fact]
     public void NoAutoStartAtLevelEightOnlineOrAtTwentySix()
     {
         foreach (string setup in new[] { "UPDATE user SET level = 7;", "UPDATE user SET level = 25;" })

@@ -61,7 +61,9 @@ public class MailTests
         GameServer server = Open();
         Play.Click(Tab + "tabs/tab1");
         Play.Click(Tab + "content1/friendRequestPanel/FriendRequestItem/btn_agree");
+        Assert.Equal("正在提交数据……", Play.Text("UI Root/waitmask/txt"));
         Play.Wait(0.2f);
+        Assert.False(Play.Shown("UI Root/waitmask"));
         Assert.True(Row(0).Find("operate").gameObject.activeSelf);
         Assert.Contains(server.data.friends, f => f.id == 1001);
         Assert.Contains(FriendManager.GetFriends(), f => f.id == 1001);
