@@ -5,8 +5,6 @@ using Xunit;
 
 public class MapTests
 {
-    private const string Node3 = "scrollView/map/main_mapnode";
-
     private static string Nodes(int world)
     {
         return "INSERT INTO battle VALUES " + string.Join(",", Enumerable.Range(world * 20 - 19, 10).Select(l => "(" + l + ",3)")) + ";";
