@@ -105,9 +105,32 @@ public static class Host
         if (animator != null && animator.enabled) text.Append(" anim=").Append(animator.state ?? "on");
         UIPanel panel = t.GetComponent<UIPanel>();
         if (panel != null && panel.clipping != UIDrawCall.Clipping.None) text.Append(" clip=").Append(panel.clipping);
+        if (panel != null && panel.clipping == UIDrawCall.Clipping.TextureMask) Open(panel.clipTexture, text);
         AudioSource audio = t.GetComponent<AudioSource>();
         if (audio != null) text.Append(" sounds=").Append(audio.played.Count);
         text.Append('\n');
         foreach (Transform child in t) Show(child, depth + 1, text);
+    }
+
+    /// <summary>Where a texture mask is clear, as rectangles in the root's units: a pixel is 4 units, the mask centred on the root.</summary>
+    private static void Open(Texture2D mask, StringBuilder text)
+    {
+        bool[,] done = new bool[mask.width, mask.height];
+        System.Func<int, int, bool> open = (x, y) => x < mask.width && y < mask.height && !done[x, y] && mask.GetPixel(x, y).a == 0;
+        for (int y = 0; y < mask.height; y++)
+        {
+            for (int x = 0; x < mask.width; x++)
+            {
+                if (!open(x, y)) continue;
+                int right = x, top = y;
+                while (open(right + 1, y)) right++;
+                while (Enumerable.Range(x, right - x + 1).All(i => open(i, top + 1))) top++;
+                for (int j = y; j <= top; j++)
+                {
+                    for (int i = x; i <= right; i++) done[i, j] = true;
+                }
+                text.Append(" open=(").Append((x - mask.width / 2) * 4).Append(',').Append((y - mask.height / 2) * 4).Append(")-(").Append((right - mask.width / 2) * 4).Append(',').Append((top - mask.height / 2) * 4).Append(')');
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -6,11 +7,18 @@ public class GuideTests
 {
     private const string Guide = "UI Root/battle/mapguide";
 
-    private static void Battle(int stage)
+    private static void Battle(int stage, int level = 1)
     {
-        Play.Start("UPDATE user SET get_new_gift = 1;");
+        Play.Start("UPDATE user SET get_new_gift = 1, level = " + level + ";");
         Play.Run("send \"UI Root\" StartClick " + stage);
         Play.Run("wait 0.1");
+    }
+
+    /// <summary>The guide's step and the open areas of its mask, as the host's show prints them, after some taps.</summary>
+    private static string Step(int taps)
+    {
+        for (int i = 0; i < taps; i++) Play.Click(Guide + "/StagePanel");
+        return Play.Find(Guide + "/StagePanel").transform.GetChild(0).name + string.Concat(Regex.Matches(Play.Run("show \"" + Guide + "/BackPanel\""), " open=\\S+").Select(m => m.Value));
     }
 
     /// <summary>The mask's alpha over a point of the root, in steps of 4 (a pixel).</summary>
@@ -76,9 +84,42 @@ public class GuideTests
     }
 
     [Fact]
-    public void BossGuideShowsOnlyWhenAsked()
+    public void BossGuideFollowsALossAtLevel26()
     {
-        Battle(2);
+        Battle(9999);
         Assert.False(Play.Shown(Guide));
+
+        Battle(26, 26);
+        Play.Click("UI Root/battle/btn_lose");
+        Play.Run("send \"UI Root\" StartClick 9999");
+        Play.Run("wait 0.1");
+        Assert.Equal("stage9999-1 open=(-108,292)-(108,508)", Step(0));
+        Assert.Equal("stage9999-2 open=(-288,360)-(-212,440)", Step(1));
+        Assert.Equal("stage9999-3 open=(-308,500)-(-192,620)", Step(1));
+        // The first piece of kind 5, row by row, is cell (5,0).
+        Assert.Equal("stage9999-4 open=(-48,-4)-(28,76)", Step(1));
+        Play.Click(Guide + "/StagePanel");
+        Assert.False(Play.Shown(Guide));
+    }
+
+    [Fact]
+    public void StageGuidesOpenTheirControls()
+    {
+        Battle(4);
+        Assert.Equal("stage4-1", Step(0));
+        Assert.Equal("stage4-3 open=(-308,500)-(-192,620)", Step(2));
+        Battle(5);
+        Assert.Equal("stage5-1 open=(-60,-560)-(60,-440)", Step(0));
+        Battle(7);
+        Assert.Equal("stage7-2 open=(-236,-72)-(164,24)", Step(1));
+        Assert.Equal("stage7-5 open=(-208,-560)-(-92,-440)", Step(3));
+        Assert.Equal("stage7-6", Step(1));
+        Assert.Empty(GameController.instObj._holeGrids);
+        Battle(10);
+        Assert.Equal("stage10-2 open=(192,400)-(308,520)", Step(1));
+        Battle(15);
+        Assert.Equal("stage15-1 open=(200,372)-(356,548)", Step(0));
+        Battle(18);
+        Assert.Equal("stage18-2 open=(92,-560)-(208,-440)", Step(1));
     }
 }
