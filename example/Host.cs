@@ -56,13 +56,13 @@ public static class Host
         if (words[0] == "show")
         {
             StringBuilder text = new StringBuilder();
-            foreach (GameObject go in words.Length > 1 ? new[] { GameObject.Find(words[1]) } : Engine.Roots())
+            foreach (GameObject go in words.Length > 1 ? new[] { Find(words[1]) } : Engine.Roots())
             {
                 if (go != null) Show(go.transform, 0, text);
             }
             return text.ToString();
         }
-        GameObject target = words.Length > 1 ? GameObject.Find(words[1]) : null;
+        GameObject target = words.Length > 1 ? Find(words[1]) : null;
         if (target == null) return "no active object " + (words.Length > 1 ? words[1] : "") + "\n";
         if (words[0] == "click")
         {
@@ -87,6 +87,24 @@ public static class Host
         }
         Engine.RunFrame();
         return "";
+    }
+
+    /// <summary>An active object by its path from a root, as GameObject.Find; NAME[N] is the N-th child of that name, from 1.</summary>
+    public static GameObject Find(string path)
+    {
+        string[] parts = path.Split('/');
+        foreach (GameObject root in Engine.Roots().Where(go => go.name == parts[0]))
+        {
+            Transform t = root.transform;
+            foreach (string part in parts.Skip(1))
+            {
+                Match m = Regex.Match(part, @"^(.*)\[(\d+)\]$");
+                t = t.Cast<Transform>().Where(c => c.name == (m.Success ? m.Groups[1].Value : part)).Skip(m.Success ? int.Parse(m.Groups[2].Value) - 1 : 0).FirstOrDefault();
+                if (t == null) break;
+            }
+            if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
+        }
+        return null;
     }
 
     /// <summary>The screen: active objects, their local positions and what their widgets show.</summary>

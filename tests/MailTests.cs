@@ -46,7 +46,9 @@ public class MailTests
         Assert.True(Play.Find(Tab + "tabs/tab3").GetComponent<UIToggle>().value);
         Assert.Equal(new[] { "2", "2", "1" }, new[] { 1, 2, 3 }.Select(i => Play.Text(Tab + "tabs/tab" + i + "/num/txt")));
         Assert.Equal(new[] { "Carol@0" }, Rows("content3/hasHelpPanel"));
+        Assert.False(Play.Shown(Tab + "content1") || Play.Shown(Tab + "content2"));
         Play.Click(Tab + "tabs/tab1");
+        Assert.False(Play.Shown(Tab + "content3"));
         Assert.False(Play.Find(Tab + "tabs/tab3").GetComponent<UIToggle>().value);
         Assert.False(Play.Shown(Tab + "tabs/tab1/SlicedSprite"));
         Assert.Equal(new[] { "Alice@0", "Bob@-187" }, Rows("content1/friendRequestPanel"));
@@ -60,18 +62,19 @@ public class MailTests
     {
         GameServer server = Open();
         Play.Click(Tab + "tabs/tab1");
-        Play.Click(Tab + "content1/friendRequestPanel/FriendRequestItem/btn_agree");
+        Play.Click(Tab + "content1/friendRequestPanel/FriendRequestItem[2]/btn_agree");
         Assert.Equal("正在提交数据……", Play.Text("UI Root/waitmask/txt"));
         Play.Wait(0.2f);
         Assert.False(Play.Shown("UI Root/waitmask"));
-        Assert.True(Row(0).Find("operate").gameObject.activeSelf);
-        Assert.Contains(server.data.friends, f => f.id == 1001);
-        Assert.Contains(FriendManager.GetFriends(), f => f.id == 1001);
+        Assert.Equal("已同意", Play.Text(Tab + "content1/friendRequestPanel/FriendRequestItem[2]/operate"));
+        Assert.True(Row(0).Find("btn_agree").gameObject.activeSelf);
+        Assert.Contains(server.data.friends, f => f.id == 1002);
+        Assert.Contains(FriendManager.GetFriends(), f => f.id == 1002);
         Assert.Equal(4, MailModel.list.Count);
         Assert.Equal("4", Play.Text("leftGrid/mailButton/mail_num/txt"));
-        Row(1).Find("btn_ignore").gameObject.SendMessage("OnClick");
+        Play.Click(Tab + "content1/friendRequestPanel/FriendRequestItem[1]/btn_ignore");
         Play.Wait(0.2f);
-        Assert.True(Row(1).Find("Ignore").gameObject.activeSelf);
+        Assert.True(Row(0).Find("Ignore").gameObject.activeSelf);
         Assert.Equal("1", Play.Text(Tab + "tabs/tab3/num/txt"));
 
         Play.Click(Tab + "tabs/tab3");
@@ -85,14 +88,15 @@ public class MailTests
     [Fact]
     public void ReceivedGiftIsAcceptedThenReturned()
     {
-        Open(Json(Mail(1, 21) + "," + Mail(2, 20), 2, 6, 4));
-        const string row = Tab + "content2/hasGiftPanel/GiftItemRecieve/";
+        Open(Json(Mail(1, 21) + "," + Mail(2, 21, 2002), 2, 6, 4));
+        const string row = Tab + "content2/hasGiftPanel/GiftItemRecieve[2]/";
         Play.Click(row + "btn_agree");
         Play.Wait(0.2f);
         Assert.Equal(1L, Play.Scalar("SELECT num FROM item WHERE type = 31"));
         Assert.Equal("领取成功，今天还可以领取1次", Play.Text("UI Root/notice/txt"));
         Assert.True(Play.Shown(row + "btn_rebate"));
-        Assert.Equal(5L, Play.Scalar("SELECT get_gift FROM friend WHERE id = 2001"));
+        Assert.True(Play.Shown(Tab + "content2/hasGiftPanel/GiftItemRecieve[1]/btn_agree"));
+        Assert.Equal(5L, Play.Scalar("SELECT get_gift FROM friend WHERE id = 2002"));
         UnityEngine.Object.Destroy(Play.Find("UI Root/notice"));
         Play.Click(row + "btn_rebate");
         Play.Wait(0.2f);
@@ -157,7 +161,7 @@ public class MailTests
         string[] opens = { "Friend", "Friend", "requestEnergy", null };
         for (int i = 0; i < buttons.Length; i++)
         {
-            if (i == 1) Play.Click(Tab + "tabs/tab2");
+            if (i > 0) Play.Click(Tab + "tabs/tab2");
             Play.Click(Tab + buttons[i]);
             Play.Run("wait 0");
             Assert.False(Play.Shown("UI Root/Mail"));

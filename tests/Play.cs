@@ -93,7 +93,7 @@ public static class Play
 
     public static GameObject Find(string path)
     {
-        return GameObject.Find(Full(path));
+        return Host.Find(Full(path));
     }
 
     public static bool Shown(string path)

@@ -62,7 +62,7 @@ public class UIButtonMessage : MonoBehaviour
     }
 }
 
-/// <summary>A click turns the toggle on; turning one on turns off the others of its group.</summary>
+/// <summary>A click turns the toggle on; turning one on turns off the others of its group. Each set shows or hides its toggled objects.</summary>
 public class UIToggle : MonoBehaviour
 {
     public int group;
@@ -73,19 +73,33 @@ public class UIToggle : MonoBehaviour
         get { return isOn; }
         set
         {
-            isOn = value;
+            Set(value);
             if (!value || group == 0) return;
             foreach (UIToggle t in FindObjectsOfType<UIToggle>())
             {
-                if (t != this && t.group == group) t.isOn = false;
+                if (t != this && t.group == group) t.Set(false);
             }
         }
+    }
+
+    private void Set(bool on)
+    {
+        isOn = on;
+        UIToggledObjects toggled = GetComponent<UIToggledObjects>();
+        if (toggled == null) return;
+        foreach (GameObject go in toggled.activate) go.SetActive(on);
     }
 
     void OnClick()
     {
         value = true;
     }
+}
+
+/// <summary>Objects shown while the toggle on the same object is on, and hidden while it is off.</summary>
+public class UIToggledObjects : MonoBehaviour
+{
+    public GameObject[] activate;
 }
 
 public class UIScrollView : MonoBehaviour
