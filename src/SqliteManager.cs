@@ -103,6 +103,12 @@ public class SqliteManager
         UpdateUser("level", level);
     }
 
+    public void UpdateOpenWorld(int world)
+    {
+        UserModel.OpenWorldID = world;
+        UpdateUser("open_world", world);
+    }
+
     public void UpdateBattleData(Battle battle)
     {
         BattleManager.battles[battle.level] = battle;

@@ -132,6 +132,28 @@ public class MapTests
     }
 
     [Fact]
+    public void UnlockPanelOpensTheNextWorldAtItsStars()
+    {
+        Play.Start("UPDATE user SET level = 21; INSERT INTO battle VALUES " + string.Join(",", Enumerable.Range(1, 20).Select(l => "(" + l + "," + (l < 20 ? 2 : 1) + ")")) + ";");
+        Play.Click("leftGrid/unlockButton");
+        Play.Click("UI Root/mapunlock/btn_unlock");
+        Assert.True(Play.Shown("UI Root/mapunlock") && Play.Shown("scrollView/map/map1"));
+        Assert.Equal(1L, Play.Scalar("SELECT open_world FROM user"));
+
+        Play.Sql("UPDATE battle SET star = 2 WHERE level = 20;");
+        Play.Restart();
+        Play.Click("leftGrid/unlockButton");
+        Play.Click("UI Root/mapunlock/btn_unlock");
+        Assert.False(Play.Shown("UI Root/mapunlock"));
+        Assert.Equal("21", Play.Text("scrollView/map/main_mapnode/btn_start/level"));
+        Assert.Equal(new Vector3(200, -520, 0), Play.Position("scrollView/map/MyHead"));
+        Assert.True(Play.Shown("leftButton"));
+        Assert.False(Play.Shown("leftGrid/unlockButton"));
+        Play.Restart();
+        Assert.True(Play.Shown("scrollView/map/map2"));
+    }
+
+    [Fact]
     public void CanUnlockNeedsAStarOnTheLastStageOfTheWorldBefore()
     {
         Play.Start("INSERT INTO battle VALUES (19, 3);");
