@@ -50,13 +50,7 @@ public static class Play
 
     public static void Sql(string sql)
     {
-        using (SqliteConnection c = new SqliteConnection("Data Source=" + Path.Combine(Folder, "game.db") + ";Pooling=False"))
-        {
-            c.Open();
-            SqliteCommand command = c.CreateCommand();
-            command.CommandText = sql;
-            command.ExecuteNonQuery();
-        }
+        Scalar(sql);
     }
 
     public static object Scalar(string sql)
