@@ -151,6 +151,7 @@ public class LogicController : MonoBehaviour
     adButton.SetActive(false);
 
     _rewardCooldownTime = GetRewardCooldownTime();
+    interactable = true;
 
     StartCoroutine(setScale());
 	}
@@ -857,7 +858,7 @@ public class LogicController : MonoBehaviour
             else {
                 // With nothing stored, the cooldown ends immediately, so the ad button may show as
                 // soon as an ad is ready.
-                _rewardCooldownTime = System.DateTime.UtcNow;
+                _rewardCooldownTime = System.DateTime.Now;
             }
         }
 

@@ -75,7 +75,7 @@ public class Mail : UnityEngine.MonoBehaviour
             {
                 // Accept-all on friend requests is sent straight away only if the total stays
                 // within the 2000-friend cap. Otherwise a confirm panel opens first.
-                if (FriendManager.GetFriends().Count + friendList.Count <= 2000)
+                if (FriendManager.GetFriends().Count + GetUnreadCntByType(1) <= 2000)
                 {
                     autoAddFriend();
                 }
@@ -129,16 +129,22 @@ public class Mail : UnityEngine.MonoBehaviour
         autoAddFriend();
     }
     /// <summary>
-    /// Sends one request per friend mail instead of a batch request. Each mail is checked against
-    /// the 2000 cap on its own: a mail past the cap is ignored (4), otherwise it is accepted (3).
+    /// Sends one request per waiting friend mail instead of a batch request. Each mail is checked
+    /// against the 2000 cap, counting the ones accepted before it: a mail past the cap is ignored
+    /// (4), otherwise it is accepted (3). Mails already accepted or ignored are skipped.
     /// </summary>
     private void autoAddFriend()
     {
         bool isShowPop1 = false;
         bool isShowPop2 = false;
+        int friendCnt = FriendManager.GetFriends().Count;
         for (int i = 0; i < friendList.Count; i++)
         {
-            if (FriendManager.GetFriends().Count >= 2000)
+            if (friendList[i].status == 1 || friendList[i].status == 2)
+            {
+                continue;
+            }
+            if (friendCnt >= 2000)
             {
                 // The flags make sure the cap notice and the upload indicator each appear at most
                 // once per run.
@@ -157,6 +163,7 @@ public class Mail : UnityEngine.MonoBehaviour
                     isShowPop2 = true;
                     MainController.instObj.StartUploadData(StringTable.inst.getString(20));
                 }
+                friendCnt++;
                 operate = 3;
                 MailModel.OperateMail(3, friendList[i]);
             }
@@ -252,17 +259,17 @@ public class Mail : UnityEngine.MonoBehaviour
         {
             txts[2].SetActive(false);
         }
-        // The friend tab shows only ignore-all here. Its accept-all button keeps whatever state it
-        // had before, because it is set elsewhere.
         if (selectedIndex == 0)
         {
             UpdateFriendPanel();
             if (t1_cnt > 0)
             {
+                btn_agreeAll.SetActive(true);
                 btn_ignoreAll.SetActive(true);
             }
             else
             {
+                btn_agreeAll.SetActive(false);
                 btn_ignoreAll.SetActive(false);
             }
         }

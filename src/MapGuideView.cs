@@ -37,11 +37,10 @@ public class MapGuideView : MonoBehaviour {
         UIPanel bg=bgPanel.GetComponent<UIPanel>();
 
 
-        // Destroy is deferred to the end of the frame, so GetChild(0) keeps returning the same
-        // child; looping childCount times still queues every child once.
+        // Destroy is deferred to the end of the frame, so each child is queued by its own index.
         int childCount=stagePanel.childCount;
         for(int i=0;i<childCount;i++){
-            GameObject.Destroy(stagePanel.GetChild(0).gameObject);
+            GameObject.Destroy(stagePanel.GetChild(i).gameObject);
         }
         GameObject guideStage=ResourceManager.inst.InstantiatePrefab("gui/guide/stage"+sceneID+"-"+step,stagePanel,null);
 
@@ -63,6 +62,7 @@ public class MapGuideView : MonoBehaviour {
             // The prefab's own backdrop is hidden; the BackPanel child, clipped by the mask, does
             // the darkening instead.
             bgTrans.GetComponent<UISprite>().alpha=0;
+            bgPanel.gameObject.SetActive(true);
             bgPanel.GetChild(0).gameObject.SetActive(true);
 
             UIPanel panel=stagePanel.GetComponent<UIPanel>();
@@ -273,6 +273,7 @@ public class MapGuideView : MonoBehaviour {
     /// </summary>
     public void ShowOtherGuide(int sceneID,int step,Vector3 _position,int _width,int _height){
 
+        Destroy(maskTexture);
         maskTexture = new Texture2D(width, height, TextureFormat.ARGB32, false);
         maskTexture.wrapMode = TextureWrapMode.Repeat;
 
@@ -280,7 +281,7 @@ public class MapGuideView : MonoBehaviour {
         Transform bgPanel=this.transform.Find("BackPanel");
         int childCount=stagePanel.childCount;
         for(int i=0;i<childCount;i++){
-            GameObject.Destroy(stagePanel.GetChild(0).gameObject);
+            GameObject.Destroy(stagePanel.GetChild(i).gameObject);
         }
         GameObject guideStage=ResourceManager.inst.InstantiatePrefab("gui/guide/stage"+sceneID+"-"+step,stagePanel,null);
         guideStage.SetActive(true);
@@ -296,6 +297,7 @@ public class MapGuideView : MonoBehaviour {
         Transform bgTrans=guideStage.transform.Find("bg");
         if(bgTrans!=null){
      
+            bgPanel.gameObject.SetActive(true);
             DrawRect(bg, bgTrans, _position, _width, _height);
             
         }

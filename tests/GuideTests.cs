@@ -75,6 +75,21 @@ public class GuideTests
     }
 
     [Fact]
+    public void AStepShownTwiceInAFrameLeavesOnlyTheLast()
+    {
+        Battle(1);
+        MapGuideView view = Play.Find(Guide).GetComponent<MapGuideView>();
+        view.ShowMapGuide(1, 2);
+        view.ShowMapGuide(1, 1);
+        Play.Run("wait 0.01");
+        Assert.Equal(new[] { "stage1-1" }, Play.Find(Guide + "/StagePanel").transform.Cast<Transform>().Select(t => t.name));
+        view.ShowOtherGuide(1, 1, Vector3.zero, 40, 40);
+        view.ShowOtherGuide(1, 2, Vector3.zero, 40, 40);
+        Play.Run("wait 0.01");
+        Assert.Equal(new[] { "stage1-2" }, Play.Find(Guide + "/StagePanel").transform.Cast<Transform>().Select(t => t.name));
+    }
+
+    [Fact]
     public void RestartClosesTheGuide()
     {
         Battle(1);

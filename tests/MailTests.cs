@@ -52,7 +52,7 @@ public class MailTests
         Assert.False(Play.Find(Tab + "tabs/tab3").GetComponent<UIToggle>().value);
         Assert.False(Play.Shown(Tab + "tabs/tab1/SlicedSprite"));
         Assert.Equal(new[] { "Alice@0", "Bob@-187" }, Rows("content1/friendRequestPanel"));
-        // The friend tab sets only ignore-all; accept-all keeps the state it had.
+        // Both all-at-once buttons show while friend requests wait.
         Assert.True(Play.Shown(Tab + "btn_agreeAll"));
         Assert.True(Play.Shown(Tab + "btn_ignoreAll"));
     }
@@ -134,21 +134,25 @@ public class MailTests
     public void AcceptAllFriendRequestsKeepsTheCap()
     {
         GameServer server = Open(Json(Mail(1, 11, 1) + "," + Mail(2, 12, 2)));
+        // Back from the empty gift tab, the friend tab shows accept-all again.
+        Play.Click(Tab + "tabs/tab2");
+        Play.Click(Tab + "tabs/tab1");
+        Play.Click(Tab + "content1/friendRequestPanel/FriendRequestItem[1]/btn_ignore");
+        Play.Wait(0.2f);
         Play.Click(Tab + "btn_agreeAll");
         Play.Wait(0.2f);
-        Assert.Equal(new[] { 1, 1 }, server.data.mails.Select(m => m.status));
-        Assert.Equal(4, FriendManager.GetFriends().Count);
+        Assert.Equal(new[] { 2, 1 }, server.data.mails.Select(m => m.status));
+        Assert.Equal(3, FriendManager.GetFriends().Count);
 
-        server = Open(Json(Mail(1, 11, 1) + "," + Mail(2, 12, 2), 1999));
+        server = Open(Json(Mail(1, 11, 1) + "," + Mail(2, 12, 2) + "," + Mail(3, 11, 3), 1999));
         Play.Click(Tab + "btn_agreeAll");
         Assert.True(Play.Shown(Tab + "agreeAllPanel"));
         Play.Click(Tab + "agreeAllPanel/ui/btn_cancel");
         Assert.False(Play.Shown(Tab + "agreeAllPanel"));
-        FriendManager.GetFriends().Add(FriendManager.GetFriends()[0]);
         Play.Click(Tab + "btn_agreeAll");
         Play.Click(Tab + "agreeAllPanel/ui/btn_sure");
         Play.Wait(0.2f);
-        Assert.Equal(new[] { 2, 2 }, server.data.mails.Select(m => m.status));
+        Assert.Equal(new[] { 1, 2, 2 }, server.data.mails.Select(m => m.status));
         Assert.Equal("好友数量已达上限2000人", Play.Text("UI Root/notice/txt"));
         Assert.Single(GameObject.FindObjectsOfType<UIRoot>()[0].transform.Cast<Transform>(), t => t.name == "notice");
     }

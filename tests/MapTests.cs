@@ -169,7 +169,7 @@ public class MapTests
     public void RewardedAdAddsRmbAndKeepsTheCooldown()
     {
         Play.Start();
-        Play.Run("send \"UI Root/mainmap\" onAdClick");
+        Play.Click("rightGrid/adButton");
         Assert.Equal(1000L, Play.Scalar("SELECT rmb FROM user"));
         DateTime until = DateTime.Parse(PlayerPrefs.GetString("RewardCooldownTime"));
         Assert.InRange((until - DateTime.Now).TotalSeconds, 8, 10);
