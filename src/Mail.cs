@@ -62,6 +62,7 @@ public class Mail : UnityEngine.MonoBehaviour
         System.Int32 command = (System.Int32)e.eventValue;
         if (command == CommandID.MAIL_OPERATE)
         {
+            MainController.instObj.CompleteUploadData();
             PopManager.showNotice(9);
         }
     }

@@ -190,5 +190,6 @@ public class MailTests
         Assert.Equal(new[] { "Alice@0", "Bob@-187" }, Rows("content1/friendRequestPanel"));
         Play.Click(Tab + "content1/friendRequestPanel/FriendRequestItem/btn_agree");
         Assert.Equal("网络连接失败，请稍后再试", Play.Text("UI Root/notice/txt"));
+        Assert.False(Play.Shown("UI Root/waitmask"));
     }
 }
