@@ -53,7 +53,7 @@ public class LogicController : MonoBehaviour
   
   private List<Starsaward> nowAwards;
   private int resetCount;
-	private Vector3 worldPositon;
+	private Vector3 worldPosition;
 
   private bool unlockGuide;
 
@@ -262,8 +262,8 @@ public class LogicController : MonoBehaviour
     	// position relative to the root for the effect.
     	if(obj.transform!=gameObject.transform.root)
     	{
-    		worldPositon.x+=obj.transform.parent.localPosition.x;
-   			worldPositon.y+=obj.transform.parent.localPosition.y;
+    		worldPosition.x+=obj.transform.parent.localPosition.x;
+   			worldPosition.y+=obj.transform.parent.localPosition.y;
     		localToWorldPosition(obj.transform.parent.gameObject);
     	}
     }
@@ -279,26 +279,26 @@ public class LogicController : MonoBehaviour
     // Index of the just-played stage within the current world, measured from the world's first
     // stage.
     int index = GameController.SceneID - WorldMapDataManager.GetData((int)UserModel.currentWorldMap).frist;
-    worldPositon = spotNodes[index].transform.localPosition;
+    worldPosition = spotNodes[index].transform.localPosition;
     localToWorldPosition(spotNodes[index]);
-    worldPositon.x += 10;
+    worldPosition.x += 10;
     // Each counter is cleared after its effect is spawned, so the same gain is not animated twice.
     if (SqliteManager.Instance.energyCount > 0)
     {
       ResourceManager.inst.InstantiatePrefab("effect/getresource", this.transform.root);
-      GetResourceEffect.instObj.getResource(3, SqliteManager.Instance.energyCount, worldPositon);
+      GetResourceEffect.instObj.getResource(3, SqliteManager.Instance.energyCount, worldPosition);
       SqliteManager.Instance.energyCount = 0;
     }
     if (SqliteManager.Instance.rmbCount > 0)
     {
       ResourceManager.inst.InstantiatePrefab("effect/getresource", this.transform.root);
-      GetResourceEffect.instObj.getResource(1, SqliteManager.Instance.rmbCount, worldPositon);
+      GetResourceEffect.instObj.getResource(1, SqliteManager.Instance.rmbCount, worldPosition);
       SqliteManager.Instance.rmbCount = 0;
     }
     if (SqliteManager.Instance.moneyCount > 0)
     {
       ResourceManager.inst.InstantiatePrefab("effect/getresource", this.transform.root);
-      GetResourceEffect.instObj.getResource(2, SqliteManager.Instance.moneyCount, worldPositon);
+      GetResourceEffect.instObj.getResource(2, SqliteManager.Instance.moneyCount, worldPosition);
       SqliteManager.Instance.moneyCount = 0;
     }
   }

@@ -54,7 +54,7 @@ public class Mail : UnityEngine.MonoBehaviour
     {
         EventDispatcher.Instance().addEventListener(ModuleEvent.NETDISCONNECTED, OnConnectError);
         EventDispatcher.Instance().addEventListener(ModuleEvent.MAIL_LIST, OnMailListReciever);
-        EventDispatcher.Instance().addEventListener(ModuleEvent.MAIL_OPERATE, OnMailOpareteReciever);
+        EventDispatcher.Instance().addEventListener(ModuleEvent.MAIL_OPERATE, OnMailOperateReciever);
         MailModel.getMailList(false);
     }
     private void OnConnectError(EventBase e)
@@ -186,7 +186,7 @@ public class Mail : UnityEngine.MonoBehaviour
     private void OnMailListReciever(EventBase e)
     {
         // Copies into a new list so that RemoveMailByID on MailModel.list later does not shrink
-        // this one. OnMailOpareteReciever relies on that, because GetMailInfoByID must still find
+        // this one. OnMailOperateReciever relies on that, because GetMailInfoByID must still find
         // mails the server has just handled.
         list = new List<RoleMailInfo>(MailModel.list.ToArray());
 
@@ -343,14 +343,14 @@ public class Mail : UnityEngine.MonoBehaviour
                 }
 
                 UnityEngine.GameObject btn_agree = item.transform.Find("btn_agree").gameObject;
-                UnityEngine.GameObject btn_ingore = item.transform.Find("btn_ignore").gameObject;
+                UnityEngine.GameObject btn_ignore = item.transform.Find("btn_ignore").gameObject;
                 UnityEngine.GameObject txt_agree = item.transform.Find("operate").gameObject;
 
                 btn_agree.SetActive(false);
-                btn_ingore.SetActive(false);
+                btn_ignore.SetActive(false);
                 UnityEngine.Transform _txt_agree = item.transform.Find("operate");
-                UnityEngine.Transform _txt_ingore = item.transform.Find("Ignore");
-                SetMailItemButtonStatus(btn_agree, btn_ingore, _txt_agree, _txt_ingore, _data);
+                UnityEngine.Transform _txt_ignore = item.transform.Find("Ignore");
+                SetMailItemButtonStatus(btn_agree, btn_ignore, _txt_agree, _txt_ignore, _data);
             }
         }
     }
@@ -391,10 +391,10 @@ public class Mail : UnityEngine.MonoBehaviour
                     }
 
                     UnityEngine.GameObject btn_agree = item.transform.Find("btn_agree").gameObject;
-                    UnityEngine.GameObject btn_ingore = item.transform.Find("btn_ignore").gameObject;
+                    UnityEngine.GameObject btn_ignore = item.transform.Find("btn_ignore").gameObject;
                     UnityEngine.Transform _txt_agree = item.transform.Find("operate");
-                    UnityEngine.Transform _txt_ingore = item.transform.Find("Ignore");
-                    SetMailItemButtonStatus(btn_agree, btn_ingore, _txt_agree, _txt_ingore, _data);
+                    UnityEngine.Transform _txt_ignore = item.transform.Find("Ignore");
+                    SetMailItemButtonStatus(btn_agree, btn_ignore, _txt_agree, _txt_ignore, _data);
                 }
                 else if (_data.type == 21)//接受
                 {
@@ -503,10 +503,10 @@ public class Mail : UnityEngine.MonoBehaviour
                 }
 
                 UnityEngine.GameObject btn_agree = item.transform.Find("btn_agree").gameObject;
-                UnityEngine.GameObject btn_ingore = item.transform.Find("btn_ignore").gameObject;
+                UnityEngine.GameObject btn_ignore = item.transform.Find("btn_ignore").gameObject;
                 UnityEngine.Transform _txt_agree = item.transform.Find("operate");
-                UnityEngine.Transform _txt_ingore = item.transform.Find("Ignore");
-                SetMailItemButtonStatus(btn_agree, btn_ingore, _txt_agree, _txt_ingore, _data);
+                UnityEngine.Transform _txt_ignore = item.transform.Find("Ignore");
+                SetMailItemButtonStatus(btn_agree, btn_ignore, _txt_agree, _txt_ignore, _data);
             }
         }
     }
@@ -515,27 +515,27 @@ public class Mail : UnityEngine.MonoBehaviour
     /// ignored label for status 2, or both buttons for anything else. If a label transform is
     /// missing, that status falls through to the buttons.
     /// </summary>
-    private void SetMailItemButtonStatus(UnityEngine.GameObject btn_agree, UnityEngine.GameObject btn_ingore,
-        UnityEngine.Transform txt_agree, UnityEngine.Transform txt_ingore,
+    private void SetMailItemButtonStatus(UnityEngine.GameObject btn_agree, UnityEngine.GameObject btn_ignore,
+        UnityEngine.Transform txt_agree, UnityEngine.Transform txt_ignore,
         RoleMailInfo info)
     {
         btn_agree.SetActive(false);
-        btn_ingore.SetActive(false);
+        btn_ignore.SetActive(false);
         if (txt_agree != null) { txt_agree.gameObject.SetActive(false); }
-        if (txt_ingore != null) { txt_ingore.gameObject.SetActive(false); }
+        if (txt_ignore != null) { txt_ignore.gameObject.SetActive(false); }
 
         if (info.status == 1 && txt_agree != null)
         {
             txt_agree.gameObject.SetActive(true);
         }
-        else if (info.status == 2 && txt_ingore != null)
+        else if (info.status == 2 && txt_ignore != null)
         {
-            txt_ingore.gameObject.SetActive(true);
+            txt_ignore.gameObject.SetActive(true);
         }
         else
         {
             btn_agree.SetActive(true);
-            btn_ingore.SetActive(true);
+            btn_ignore.SetActive(true);
 
             UIEventListener.Get(btn_agree).onClick = delegate(UnityEngine.GameObject button)
             {
@@ -552,7 +552,7 @@ public class Mail : UnityEngine.MonoBehaviour
                     MailModel.OperateMail(3, info);
                 }
             };
-            UIEventListener.Get(btn_ingore).onClick = delegate(UnityEngine.GameObject button)
+            UIEventListener.Get(btn_ignore).onClick = delegate(UnityEngine.GameObject button)
             {
                 MainController.instObj.StartUploadData(StringTable.inst.getString(20));
                 operate = 4;
@@ -564,7 +564,7 @@ public class Mail : UnityEngine.MonoBehaviour
     /// Updates the status of each returned mail in the local copy before the redraw. Only accept
     /// (3) and return gift (5) change friend gift counters.
     /// </summary>
-    private void OnMailOpareteReciever(EventBase e)
+    private void OnMailOperateReciever(EventBase e)
     {
         MainController.instObj.CompleteUploadData();
         CMD_RES_106.CMD_RES_106 vo = (CMD_RES_106.CMD_RES_106)e.eventValue;
@@ -727,7 +727,7 @@ public class Mail : UnityEngine.MonoBehaviour
         UnityEngine.Object.DestroyObject(this.transform.parent.gameObject);
         EventDispatcher.Instance().removeEventListener(ModuleEvent.NETDISCONNECTED, OnConnectError);
         EventDispatcher.Instance().removeEventListener(ModuleEvent.MAIL_LIST, OnMailListReciever);
-        EventDispatcher.Instance().removeEventListener(ModuleEvent.MAIL_OPERATE, OnMailOpareteReciever);
+        EventDispatcher.Instance().removeEventListener(ModuleEvent.MAIL_OPERATE, OnMailOperateReciever);
     }
 }
 

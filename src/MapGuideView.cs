@@ -125,8 +125,8 @@ public class MapGuideView : MonoBehaviour {
             posMinRoot+=offset;
             
             Color color=Color.black;
-            int hlafWidth=width/2;
-            int hlafHeight=height/2;
+            int halfWidth=width/2;
+            int halfHeight=height/2;
             
             float size=GameController.gridSize*0.5f;
             
@@ -137,8 +137,8 @@ public class MapGuideView : MonoBehaviour {
 
                     // Texture pixel to root units: pixel (90,160) maps to (0,0); pixel (0,0) maps
                     // to (-360,-640).
-                    int su=x-hlafWidth;
-                    int sv=y-hlafHeight;
+                    int su=x-halfWidth;
+                    int sv=y-halfHeight;
                     su*=4;
                     sv*=4;
 
@@ -315,13 +315,13 @@ public class MapGuideView : MonoBehaviour {
        
 
         Color color=Color.black;
-        int hlafWidth=width/2;
-        int hlafHeight=height/2;
+        int halfWidth=width/2;
+        int halfHeight=height/2;
         
         for(int y=0;y<height;y++){
             for(int x=0;x<width;x++){
-                int su=x-hlafWidth;
-                int sv=y-hlafHeight;
+                int su=x-halfWidth;
+                int sv=y-halfHeight;
                 su*=4;
                 sv*=4;
                 // Half sizes use integer division: a width of 120 opens x from -60 to +60 around
