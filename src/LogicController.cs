@@ -208,7 +208,7 @@ public class LogicController : MonoBehaviour
 
   private void delayUpdatePositon()
   {
-     newButton.SetActive((int)UserModel.get_new_gift==1?false:true);
+     newButton.SetActive(UserModel.get_new_gift!=1);
 
      superButton.SetActive(!UserModel.isForeverRmbPay("supergift") && UserModel.level>7);
 
@@ -278,7 +278,7 @@ public class LogicController : MonoBehaviour
     ) return;
     // Index of the just-played stage within the current world, measured from the world's first
     // stage.
-    int index = GameController.SceneID - WorldMapDataManager.GetData((int)UserModel.currentWorldMap).frist;
+    int index = GameController.SceneID - WorldMapDataManager.GetData(UserModel.currentWorldMap).frist;
     worldPosition = spotNodes[index].transform.localPosition;
     localToWorldPosition(spotNodes[index]);
     worldPosition.x += 10;
@@ -510,7 +510,7 @@ public class LogicController : MonoBehaviour
     WorldMapData data = WorldMapDataManager.GetData(UserModel.currentWorldMap);
     // Each stage gives up to 3 stars. Example: stages 1 to 20 give 60 stars; with 30 earned,
     // percent is 0.5 and the bar sits at (0.5-1)*97 = -48.
-    double percent = (double)WorldMapDataManager.GetStarByWorldMap(UserModel.currentWorldMap) / (double)((data.last - data.frist + 1)*3);
+    double percent = (double)WorldMapDataManager.GetStarByWorldMap(UserModel.currentWorldMap) / ((data.last - data.frist + 1)*3);
     int num = (int)((percent-1)*97);
     // Keeps the bar offset between -97 (empty) and 0 (full).
     if(num<-97)

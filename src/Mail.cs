@@ -575,7 +575,7 @@ public class Mail : UnityEngine.MonoBehaviour
             {
                 // Passes true only for the last result, so a batch shows one notice instead of one
                 // per mail.
-                OperateMail(vo.mailReulst[i].id, i == vo.mailReulst.Count - 1 ? true : false, vo.operate);
+                OperateMail(vo.mailReulst[i].id, i == vo.mailReulst.Count - 1, vo.operate);
             }
         }
         UpdatePanel();

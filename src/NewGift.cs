@@ -66,15 +66,15 @@ public class NewGift : MonoBehaviour {
             if (gift.type == 21)
             {
 
-                SqliteManager.Instance.UpdateUserMoney( (int)UserModel.money + gift.num,16);
+                SqliteManager.Instance.UpdateUserMoney(UserModel.money + gift.num,16);
             }
             else if (gift.type == 23)
             {
-                SqliteManager.Instance.UpdateUserEnergy((int)UserModel.energy + gift.num, 5);
+                SqliteManager.Instance.UpdateUserEnergy(UserModel.energy + gift.num, 5);
             }
             else if (gift.type == 22)
             {
-                SqliteManager.Instance.UpdateUserRmb((int)UserModel.rmb + gift.num, 9, string.Empty);
+                SqliteManager.Instance.UpdateUserRmb(UserModel.rmb + gift.num, 9, string.Empty);
 
             }
             else
@@ -97,7 +97,7 @@ public class NewGift : MonoBehaviour {
 			LogicController.instObj.mask.SetActive (false);
 		}
         EventDispatcher.Instance().DispatchEvent(ModuleEvent.CLOSE_SHOW_HAND, null);
-        MainController.instObj.StartClick((int)UserModel.level);
+        MainController.instObj.StartClick(UserModel.level);
 
     }
     public void OnCloseClick()
