@@ -159,12 +159,11 @@ public class LogicController : MonoBehaviour
   public IEnumerator setScale()
 	{
 		yield return new WaitForEndOfFrame();
-    float width = Texture.GetComponent<UITexture>().width;
 
     // Scales the map to the texture width against a 720-unit reference; a 1080-wide texture gives
     // 1.5.
     float scale = Texture.GetComponent<UITexture>().width/720.0f;
-    scrollView.transform.Find("map").transform.localScale = new Vector3(scale, scale, 1);
+    scrollView.transform.Find("map").localScale = new Vector3(scale, scale, 1);
 		
 	}
 	private void OnEnable()
@@ -356,7 +355,6 @@ public class LogicController : MonoBehaviour
         expectedButton.SetActive(false);
         int stars = openWorld.unlockstar;
         int starCount = BattleManager.GetAllSatr();
-        WorldMapData lastWorld =  WorldMapDataManager.GetData(UserModel.OpenWorldID);
         // The unlock hint shows when the star total reaches the world's requirement or at least
         // three friends have helped.
         if (starCount >= stars || WorldUnlockModel.friends.Count>=3)
@@ -390,7 +388,7 @@ public class LogicController : MonoBehaviour
     {
       // The stored JSON holds one claimed-levels array per world, keyed by the world ID as a
       // string.
-      haveGetList = jsonToList(jd[UserModel.currentWorldMap.ToString()].ToString()); ;
+      haveGetList = jsonToList(jd[UserModel.currentWorldMap.ToString()].ToString());
     }
 
     bool hasNewAward = false;
@@ -595,7 +593,6 @@ public class LogicController : MonoBehaviour
     bool unlockWorld = WorldMapDataManager.CanUnlock(UserModel.OpenWorldID +1);
     if(unlockWorld)
     {
-        level-=1;
         return;
     }
     int index = (level-1)%20;
@@ -665,7 +662,7 @@ public class LogicController : MonoBehaviour
   private void OnStarsClick(GameObject button)
   {
     MusicManager.instObj.PlaySound("sound/button");
-   GameObject rwPanel = ResourceManager.inst.InstantiatePrefab("gui/starsaward", transform.parent);
+   ResourceManager.inst.InstantiatePrefab("gui/starsaward", transform.parent);
   }
 
   private void OnBagClick(GameObject button)
@@ -792,9 +789,7 @@ public class LogicController : MonoBehaviour
   private void onAdClick(GameObject button)
   {
 	MusicManager.instObj.PlaySound("sound/button");
-    System.Action rewardDelegate = RewardUserAndUpdate;
-
-    UnityAdsHelper.ShowAd(zoneID, rewardDelegate);
+    UnityAdsHelper.ShowAd(zoneID, RewardUserAndUpdate);
   }
 
   private void onNewClick(GameObject button)

@@ -188,7 +188,7 @@ public class Mail : UnityEngine.MonoBehaviour
         // Copies into a new list so that RemoveMailByID on MailModel.list later does not shrink
         // this one. OnMailOperateReciever relies on that, because GetMailInfoByID must still find
         // mails the server has just handled.
-        list = new List<RoleMailInfo>(MailModel.list.ToArray());
+        list = new List<RoleMailInfo>(MailModel.list);
 
         changeTab(GetSelectIndex());
     }
@@ -344,7 +344,6 @@ public class Mail : UnityEngine.MonoBehaviour
 
                 UnityEngine.GameObject btn_agree = item.transform.Find("btn_agree").gameObject;
                 UnityEngine.GameObject btn_ignore = item.transform.Find("btn_ignore").gameObject;
-                UnityEngine.GameObject txt_agree = item.transform.Find("operate").gameObject;
 
                 btn_agree.SetActive(false);
                 btn_ignore.SetActive(false);
@@ -958,8 +957,5 @@ public class Tab : UnityEngine.MonoBehaviour
     void OnClick()
     {
         transform.Find("SlicedSprite").gameObject.SetActive(false);
-        if (!this.GetComponent<UIToggle>().value)
-        {
-        }
     }
 }
