@@ -252,8 +252,8 @@ public class MapGuideView : MonoBehaviour {
         else if(sceneID==9999 && step==4){
             // Opens only the first cell, row by row, whose triplet role type is 5; return stops
             // after that one rectangle.
-            for(int y=0;y<9;y++){
-                for(int x=0;x<9;x++) {
+            for(int y=0;y<GameController.gridSize;y++){
+                for(int x=0;x<GameController.gridSize;x++) {
                     Element element=GameController.instObj.GetElement(y,x);
                     if(element.mTripletRole.type==5){
                         Vector3 pos=bg.transform.InverseTransformPoint(element.transform.position);
