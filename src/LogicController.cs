@@ -410,7 +410,7 @@ public class LogicController : MonoBehaviour
         }
       }
 
-      if (isGet[i] == true)
+      if (isGet[i])
       {
         hasNewAward = true;
         break;
